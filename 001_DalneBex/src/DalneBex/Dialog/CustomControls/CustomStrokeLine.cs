@@ -41,7 +41,7 @@ namespace DalneBex.Dialog.CustomControls
         protected override void OnPaint(PaintEventArgs e)
         {
             Pen pen = new Pen(this.LineColor, 2);
-            if (this.Style == CustomStrokeLineStyles.Dot)
+            if (this.Style == CustomStrokeLineStyles.Stroke)
             {
                 pen.DashPattern = new float[] { 2, 1 };
             }

@@ -1,0 +1,98 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using DalneBex.Dialog;
+using DalneBex.Dialog.CustomControls;
+using obbetia;
+using Xunit;
+using Zendatia.Sicolog;
+
+namespace Tests
+{
+    public class FormTests
+    {
+        [Fact]
+        public void Form1ChecksAnActivationCodeForTheDevice()
+        {
+            byte[] data = new byte[20];
+            for (int i = 0; i < data.Length; i++)
+                data[i] = (byte)(i * 13 + 1);
+            string code = SicologBase32.InsertDashes(SicologBase32.ConvertToBase32(data) + SicologBase32.GetChecksum(4711, data, 8));
+
+            using (Form1 form = new Form1())
+            {
+                form.Show();
+                Func<string, string, string> check = (device, text) =>
+                {
+                    Dialogs.Find<TextBox>(form, "deviceNumberTextBox").Text = device;
+                    Dialogs.Find<TextBox>(form, "codeTextBox").Text = text;
+                    Dialogs.Find<CustomButton>(form, "checkButton").PerformClick();
+                    return Dialogs.Find<Label>(form, "resultLabel").Text;
+                };
+
+                Assert.Equal("Data: " + BitConverter.ToString(data).Replace("-", " "), check("4711", code));
+                Assert.Equal("The code is not valid for this device.", check("4712", code));
+                Assert.Equal("The code is not valid for this device.", check("4711", ""));
+                Assert.Equal("The code is not valid for this device.", check("device", code));
+            }
+        }
+
+        static Bitmap Paint(Control control)
+        {
+            Bitmap bitmap = new Bitmap(control.Width, control.Height);
+            control.DrawToBitmap(bitmap, new Rectangle(Point.Empty, control.Size));
+            return bitmap;
+        }
+
+        static bool HasPixel(Bitmap bitmap, Color color)
+        {
+            for (int x = 0; x < bitmap.Width; x++)
+                for (int y = 0; y < bitmap.Height; y++)
+                    if (bitmap.GetPixel(x, y).ToArgb() == color.ToArgb())
+                        return true;
+            return false;
+        }
+
+        [Fact]
+        public void ControlsPaintInTheirStyleColours()
+        {
+            using (Form form = new Form())
+            {
+                CustomButton button = new CustomButton();
+                button.Style = ButtonStyles.Red;
+                button.SetBounds(0, 0, 80, 26);
+                CustomCheckBox checkBox = new CustomCheckBox();
+                checkBox.Text = "I accept";
+                checkBox.Font = new Font(FontFamily.GenericSansSerif, 20, FontStyle.Bold);
+                checkBox.Enabled = false;
+                checkBox.SetBounds(0, 40, 200, 40);
+                form.Controls.AddRange(new Control[] { button, checkBox });
+                form.Show();
+
+                using (Bitmap bitmap = Paint(button))
+                    Assert.Equal(Styles.ButtonBackgroundColorRed.ToArgb(), bitmap.GetPixel(4, 4).ToArgb());
+                using (Bitmap bitmap = Paint(checkBox))
+                {
+                    Assert.True(HasPixel(bitmap, Styles.DisabledCheckBoxFontColor));
+                    Assert.False(HasPixel(bitmap, Styles.DefaultFontColor));
+                }
+            }
+        }
+
+        [Fact]
+        public void MessageBoxFormReturnsTheButtonClicked()
+        {
+            bool controlBox = true;
+            Dialogs.Answer<MessageBoxForm>(f =>
+            {
+                controlBox = f.ControlBox;
+                Dialogs.Find<CustomButton>(f, "NoButton").PerformClick();
+            });
+
+            DialogResult result = MessageBoxForm.Show(null, "Word is running.", "sydatia Add-in", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, true, MessageBoxForm.CloseButtonVisibility.Hide);
+
+            Assert.Equal(DialogResult.No, result);
+            Assert.False(controlBox);
+        }
+    }
+}
