@@ -35,6 +35,7 @@ namespace DalneBex.Dialog
             this.termsTextBox.Name = "termsTextBox";
             this.termsTextBox.Multiline = true;
             this.termsTextBox.ReadOnly = true;
+            this.termsTextBox.TabStop = false;
             this.termsTextBox.ScrollBars = ScrollBars.Vertical;
             this.termsTextBox.BackColor = Color.White;
             this.termsTextBox.SetBounds(16, 16, 448, 200);
