@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -67,6 +68,38 @@ namespace Tests
                 Marshal.FreeHGlobal(arguments);
                 Marshal.FreeHGlobal(level);
                 Marshal.FreeHGlobal(cancel);
+            }
+        }
+
+        [Fact]
+        public void BeforeInstallWhileWordRunsWarnsAndCancelsOnNo()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/winword.sh"));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            int word;
+            using (Process script = Process.Start(start))
+                word = int.Parse(script.StandardOutput.ReadToEnd().Trim());
+            try
+            {
+                CAModule module = new CAModule();
+                Assert.Contains(word, module.GetRunningHostApplications().Select(p => p.Id));
+                string text = null;
+                AgreeToLicence();
+                Dialogs.Answer<MessageBoxForm>(f =>
+                {
+                    text = Dialogs.Find<Label>(f, "textLabel").Text;
+                    Dialogs.Find<CustomButton>(f, "NoButton").PerformClick();
+                });
+                object[] values = { string.Empty, 0u, false };
+                module.DoBeforeInstall(values);
+
+                Assert.StartsWith("Microsoft Word is currently running", text);
+                Assert.Equal(true, values[2]);
+            }
+            finally
+            {
+                Process.GetProcessById(word).Kill();
             }
         }
 
