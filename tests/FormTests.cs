@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using DalneBex;
 using DalneBex.Dialog;
 using DalneBex.Dialog.CustomControls;
 using obbetia;
@@ -82,17 +83,23 @@ namespace Tests
         [Fact]
         public void MessageBoxFormReturnsTheButtonClicked()
         {
+            const string text = "Microsoft Word is not steeds actief op uw machine.\n\nGelieve  Microsoft Word af te sluiten zodat de update kan uitgevoerd worden.";
             bool controlBox = true;
+            int labelHeight = 0, textHeight = 0;
             Dialogs.Answer<MessageBoxForm>(f =>
             {
                 controlBox = f.ControlBox;
+                Label label = Dialogs.Find<Label>(f, "textLabel");
+                labelHeight = label.Height;
+                textHeight = TextRenderer.MeasureText(text, label.Font, new Size(DPIUtils.GetSizeFromDpiInt(360), 0), TextFormatFlags.WordBreak).Height;
                 Dialogs.Find<CustomButton>(f, "NoButton").PerformClick();
             });
 
-            DialogResult result = MessageBoxForm.Show(null, "Word is running.", "sydatia Add-in", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, true, MessageBoxForm.CloseButtonVisibility.Hide);
+            DialogResult result = MessageBoxForm.Show(null, text, "sydatia Add-in", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, true, MessageBoxForm.CloseButtonVisibility.Hide);
 
             Assert.Equal(DialogResult.No, result);
             Assert.False(controlBox);
+            Assert.True(labelHeight >= textHeight, labelHeight + " < " + textHeight);
         }
     }
 }

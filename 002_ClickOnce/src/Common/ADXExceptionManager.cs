@@ -31,8 +31,7 @@ namespace ObroVik.Projects.Common
 
 				Label label = new Label();
 				label.Text = e.Message;
-				label.MaximumSize = new Size(360, 0);
-				label.AutoSize = true;
+				label.Size = TextRenderer.MeasureText(e.Message, label.Font, new Size(360, 0), TextFormatFlags.WordBreak);
 				label.Location = new Point(56, 12);
 				FlowLayoutPanel panel = new FlowLayoutPanel();
 				panel.FlowDirection = FlowDirection.RightToLeft;
@@ -57,8 +56,8 @@ namespace ObroVik.Projects.Common
 					panel.Controls.Add(button);
 					form.AcceptButton = button;
 				}
-				form.ClientSize = new Size(Math.Max(label.PreferredSize.Width + 68, 88 * results.Length + 12),
-					Math.Max(label.PreferredSize.Height, 32) + 24 + panel.Height);
+				form.ClientSize = new Size(Math.Max(label.Width + 68, 88 * results.Length + 12),
+					Math.Max(label.Height, 32) + 24 + panel.Height);
 				return form.ShowDialog(owner);
 			}
 		}

@@ -26,8 +26,7 @@ namespace DalneBex.Dialog
             label.Name = "textLabel";
             label.Text = text;
             label.ForeColor = Styles.DefaultFontColor;
-            label.MaximumSize = new Size(DPIUtils.GetSizeFromDpiInt(360), 0);
-            label.AutoSize = true;
+            label.Size = TextRenderer.MeasureText(text, label.Font, new Size(DPIUtils.GetSizeFromDpiInt(360), 0), TextFormatFlags.WordBreak);
             label.Location = new Point(DPIUtils.GetSizeFromDpiInt(60), DPIUtils.GetSizeFromDpiInt(16));
             this.Controls.Add(label);
 
