@@ -1,4 +1,7 @@
+using System;
 using System.Collections;
+using System.Linq;
+using System.Runtime.Serialization;
 using ObroVik.Projects.Common;
 using Xunit;
 
@@ -28,6 +31,15 @@ namespace Tests
             byte[] bytes = new IPC.IPCResponse(new byte[] { 1, 2, 3 }).PrepareResponseData();
             Assert.Equal(3, answer.SetResponseData(bytes));
             Assert.Equal(new byte[] { 1, 2, 3 }, answer.DataBuffer);
+
+            table["window"] = new Window();
+            request = new IPC.IPCRequest(table).GetRequestData();
+            Assert.Throws<SerializationException>(() => new IPC.IPCRequest(request, request.Length));
+            Assert.Throws<SerializationException>(() => new IPC.IPCRequest(request.Skip(1).ToArray(), request.Length - 1, IPC.MessageDataType.Hashtable));
+            Assert.Throws<SerializationException>(() => answer.SetResponseData(new IPC.IPCResponse(table).PrepareResponseData()));
         }
+
+        [Serializable]
+        public class Window { }
     }
 }

@@ -417,7 +417,7 @@ namespace ObroVik.Projects.Common {
                     if (value is string) {
                         valueType = WinAPI.REG_SZ;
                         ptr = Marshal.StringToHGlobalUni((string)value);
-                        valueSize = ((string)value).Length * sizeof(byte) * 2;
+                        valueSize = (((string)value).Length + 1) * sizeof(byte) * 2;
                     }
                     else if (value is byte[]) {
                         valueType = WinAPI.REG_BINARY;
@@ -429,13 +429,13 @@ namespace ObroVik.Projects.Common {
                         valueType = WinAPI.REG_DWORD;
                         valueSize = Marshal.SizeOf(typeof(int));
                         ptr = Marshal.AllocHGlobal(valueSize);
-                        Marshal.WriteInt32(ptr, (int)value);
+                        Marshal.WriteInt32(ptr, value is uint ? (int)(uint)value : (int)value);
                     }
                     else if (value is long || value is ulong) {
                         valueType = WinAPI.REG_QWORD;
                         valueSize = Marshal.SizeOf(typeof(long));
                         ptr = Marshal.AllocHGlobal(valueSize);
-                        Marshal.WriteInt64(ptr, (long)value);
+                        Marshal.WriteInt64(ptr, value is ulong ? (long)(ulong)value : (long)value);
                     }
 
                     if (valueType != 0) {

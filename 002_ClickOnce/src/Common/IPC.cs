@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Collections;
 using System.IO;
@@ -17,6 +18,17 @@ namespace ObroVik.Projects.Common {
             Unknown = 0,
             Bytes = 1,
             Hashtable = 2
+        }
+
+        // Received data may only build a Hashtable and the plain values it holds
+        private sealed class HashtableBinder : SerializationBinder {
+            public override Type BindToType(string assemblyName, string typeName) {
+                Type type = assemblyName.Split(',')[0] == "mscorlib" ? typeof(Hashtable).Assembly.GetType(typeName) : null;
+                Type item = type != null && type.IsArray ? type.GetElementType() : type;
+                if (item != null && (item == typeof(Hashtable) || item == typeof(object) || item == typeof(string) || item.IsPrimitive))
+                    return type;
+                throw new SerializationException("IPC data may not hold " + typeName + ".");
+            }
         }
 
         public class IPCRequest : IDisposable {
@@ -47,7 +59,7 @@ namespace ObroVik.Projects.Common {
                     dataType = (MessageDataType)buffer[0];
                     if (dataType == MessageDataType.Hashtable) {
                         using (MemoryStream pStream = new MemoryStream(buffer, 1, dataLength - 1)) {
-                            BinaryFormatter formatter = new BinaryFormatter();
+                            BinaryFormatter formatter = new BinaryFormatter { Binder = new HashtableBinder() };
                             data = formatter.Deserialize(pStream) as Hashtable;
                         }
                     }
@@ -64,7 +76,7 @@ namespace ObroVik.Projects.Common {
                     if (dataType == MessageDataType.Hashtable) {
                         MemoryStream pStream = new MemoryStream(buffer, 0, dataLength);
                         try {
-                            BinaryFormatter formatter = new BinaryFormatter();
+                            BinaryFormatter formatter = new BinaryFormatter { Binder = new HashtableBinder() };
                             data = formatter.Deserialize(pStream) as Hashtable;
                         }
                         finally {
@@ -212,7 +224,7 @@ namespace ObroVik.Projects.Common {
                     if (pDataType == MessageDataType.Hashtable) {
                         dataType = MessageDataType.Hashtable;
                         using (MemoryStream pStream = new MemoryStream(receivedData, 1, receivedData.Length - 1)) {
-                            BinaryFormatter formatter = new BinaryFormatter();
+                            BinaryFormatter formatter = new BinaryFormatter { Binder = new HashtableBinder() };
                             data = formatter.Deserialize(pStream) as Hashtable;
                             return (int)pStream.Length;
                         }

@@ -3241,9 +3241,11 @@ namespace ObroVik.Projects.Common
 				AuthorizationRuleCollection arc = acls.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
 				if (arc == null)
 					return false;
+				WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
 				foreach (FileSystemAccessRule rule in arc)
 				{
-					if ((FileSystemRights.Write & rule.FileSystemRights) == FileSystemRights.Write)
+					if ((FileSystemRights.Write & rule.FileSystemRights) == FileSystemRights.Write &&
+						(rule.IdentityReference.Equals(currentUser.User) || currentUser.Groups.Contains(rule.IdentityReference)))
 					{
 						if (rule.AccessControlType == AccessControlType.Allow)
 						{
@@ -3800,7 +3802,9 @@ namespace ObroVik.Projects.Common
 
 					msBox.NativeForm.CustomCancelButton = msBox.AddButton(MessageBoxExButtons.Ignore, (defaultButton == MessageBoxExButtons.Ignore));
 				}
-				else if ((buttons & MessageBoxExButtons.Cancel) == MessageBoxExButtons.Cancel)
+				else if ((buttons & MessageBoxExButtons.Cancel) == MessageBoxExButtons.Cancel &&
+					(buttons & MessageBoxExButtons.Retry) != MessageBoxExButtons.Retry &&
+					(buttons & (MessageBoxExButtons.Yes | MessageBoxExButtons.No)) != (MessageBoxExButtons.Yes | MessageBoxExButtons.No))
 				{
 					msBox.AddButton(MessageBoxExButtons.Ok, ((int)defaultButton == 0));
 					msBox.NativeForm.CustomCancelButton = msBox.AddButton(MessageBoxExButtons.Cancel, (defaultButton == MessageBoxExButtons.Cancel));
@@ -3815,7 +3819,8 @@ namespace ObroVik.Projects.Common
 					msBox.NativeForm.CustomCancelButton = msBox.AddButton(MessageBoxExButtons.Cancel, (defaultButton == MessageBoxExButtons.Cancel));
 				}
 				else if ((buttons & MessageBoxExButtons.Yes) == MessageBoxExButtons.Yes &&
-					(buttons & MessageBoxExButtons.No) == MessageBoxExButtons.No)
+					(buttons & MessageBoxExButtons.No) == MessageBoxExButtons.No &&
+					(buttons & MessageBoxExButtons.Cancel) != MessageBoxExButtons.Cancel)
 				{
 					if (((int)defaultButton) == 0)
 						msBox.AddButton(MessageBoxExButtons.Yes, true);
@@ -4319,8 +4324,7 @@ namespace ObroVik.Projects.Common
 				string.IsNullOrEmpty(ftpPassword) ? null : ftpPassword);
 
 			byte[] newFileData = client.DownloadData(serverUri);
-			string fileString = System.Text.Encoding.Default.GetString(newFileData);
-			SaveItem(filePath, fileString);
+			SaveDataItem(filePath, newFileData);
 		}
 
 		public static FtpWebRequest FtpGetRequest(string serverUri, ICredentials credentials, int ftpPassiveMode)
