@@ -823,7 +823,7 @@ namespace Zendatia.Tsf
 			data = null;
 			reverse = false;
 
-			using (FileStream file = new FileStream(fileName, FileMode.Open)) {
+			using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Read)) {
 				data = new byte[file.Length];
 				file.Read (data, 0, data.Length);
 				ReadHeader();
