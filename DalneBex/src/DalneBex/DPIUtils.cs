@@ -30,7 +30,7 @@ namespace DalneBex
         /// </summary>
         public static int GetSizeFromDpiInt(int baseSize)
         {
-            float dpiRes = baseSize * ((float)DPI / (float)96);
+            float dpiRes = baseSize * (DPI / 96);
             return Convert.ToInt32(dpiRes);
         }
     }

@@ -193,7 +193,7 @@ namespace ObroVik.Deployment
 			if (OnBeforeUninstall != null)
 			{
 				string strValue = string.Empty;
-				uint uiValue = new uint();
+				uint uiValue = 0;
 				bool cancelValue = false;
 				object val1 = values[0];
 				object val2 = values[1];
@@ -216,7 +216,7 @@ namespace ObroVik.Deployment
 					strValue = (string)values[0];
 
 				if (val2 is long)
-					uiValue = (uint)Marshal.ReadInt32((new IntPtr((long)val2)));
+					uiValue = (uint)Marshal.ReadInt32(new IntPtr((long)val2));
 				else
 					uiValue = (uint)values[1];
 
@@ -257,7 +257,7 @@ namespace ObroVik.Deployment
 			if (OnBeforeInstall != null)
 			{
 				string strValue = string.Empty;
-				uint uiValue = new uint();
+				uint uiValue = 0;
 				bool cancelValue = false;
 				object val1 = values[0];
 				object val2 = values[1];
@@ -277,7 +277,7 @@ namespace ObroVik.Deployment
 					strValue = (string)values[0];
 
 				if (val2 is long)
-					uiValue = (uint)Marshal.ReadInt32((new IntPtr((long)val2)));
+					uiValue = (uint)Marshal.ReadInt32(new IntPtr((long)val2));
 				else
 					uiValue = (uint)values[1];
 
@@ -335,7 +335,7 @@ namespace ObroVik.Deployment
 		{
 			if (OnInstallUIAction != null)
 			{
-				int iValue = new int();
+				int iValue = 0;
 				object val = values[0];
 				if (val is long)
 					iValue = Marshal.ReadInt32(new IntPtr((long)val));

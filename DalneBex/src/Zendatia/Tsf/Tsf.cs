@@ -531,7 +531,7 @@ namespace Zendatia.Tsf
 		{
 			switch (dataSize){
 				case 1: if (data >= -128 && data <= 127) return Write((byte)data); break;
-				case 2: return WriteSorted(BitConverter.GetBytes((Int16)data), 0, 2);
+				case 2: return WriteSorted(BitConverter.GetBytes(data), 0, 2);
 				case 4: return WriteSorted(BitConverter.GetBytes((Int32)data), 0, 4);
 				case 8: return WriteSorted(BitConverter.GetBytes((Int64)data), 0, 8);
 				default: break;
@@ -545,7 +545,7 @@ namespace Zendatia.Tsf
 			switch (dataSize){
 				case 1: if (data >= -128 && data <= 127) return Write((byte)data); break;
 				case 2: if (data >= -32768 && data <= 32767) return WriteSorted(BitConverter.GetBytes((Int16)data), 0, 2); break;
-				case 4: return WriteSorted(BitConverter.GetBytes((Int32)data), 0, 4);
+				case 4: return WriteSorted(BitConverter.GetBytes(data), 0, 4);
 				case 8: return WriteSorted(BitConverter.GetBytes((Int64)data), 0, 8);
 				default: break;
 			}
@@ -559,7 +559,7 @@ namespace Zendatia.Tsf
 				case 1: if (data >= -128 && data <= 127) return Write((byte)data); break;
 				case 2: if (data >= -32768 && data <= 32767) return WriteSorted(BitConverter.GetBytes((Int16)data), 0, 2); break;
 				case 4: if (data >= -2147483648 && data <= 2147483647) return WriteSorted(BitConverter.GetBytes((Int32)data), 0, 4); break;
-				case 8: return WriteSorted(BitConverter.GetBytes((Int64)data), 0, 8);
+				case 8: return WriteSorted(BitConverter.GetBytes(data), 0, 8);
 				default: break;
 			}
 			status = Status.Error;
@@ -582,7 +582,7 @@ namespace Zendatia.Tsf
 		{
 			switch (dataSize){
 				case 1: if (data <= 255) return Write((byte)data); break;
-				case 2: return  WriteSorted(BitConverter.GetBytes((UInt16)data), 0, 2);
+				case 2: return  WriteSorted(BitConverter.GetBytes(data), 0, 2);
 				case 4: return WriteSorted(BitConverter.GetBytes((UInt32)data), 0, 4);
 				case 8: return WriteSorted(BitConverter.GetBytes((UInt64)data), 0, 8);
 				default: break;
@@ -596,7 +596,7 @@ namespace Zendatia.Tsf
 			switch (dataSize){
 				case 1: if (data <= 255) return Write((byte)data); break;
 				case 2: if (data <= 65535) return WriteSorted(BitConverter.GetBytes((UInt16)data), 0, 2); break;
-				case 4: return WriteSorted(BitConverter.GetBytes((UInt32)data), 0, 4);
+				case 4: return WriteSorted(BitConverter.GetBytes(data), 0, 4);
 				case 8: return WriteSorted(BitConverter.GetBytes((UInt64)data), 0, 8);
 				default: break;
 			}
@@ -610,7 +610,7 @@ namespace Zendatia.Tsf
 				case 1: if (data <= 255) return Write((byte)data); break;
 				case 2: if (data <= 65535) return WriteSorted(BitConverter.GetBytes((UInt16)data), 0, 2); break;
 				case 4: if (data <= 4294967295) return WriteSorted(BitConverter.GetBytes((UInt32)data), 0, 4); break;
-				case 8: return WriteSorted(BitConverter.GetBytes((UInt64)data), 0, 8);
+				case 8: return WriteSorted(BitConverter.GetBytes(data), 0, 8);
 				default: break;
 			}
 			status = Status.Error;

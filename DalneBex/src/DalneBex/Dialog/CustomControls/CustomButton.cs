@@ -288,7 +288,6 @@ namespace DalneBex.Dialog.CustomControls
                 stringFormat.Trimming = StringTrimming.Word;
 
                 Font font = this.Font;
-                Color color = this.textColor;
                 SolidBrush textBrush = new SolidBrush(this.textColor);
                 Rectangle textRectangle = new Rectangle(0, 0, r.Width, r.Height);
 
