@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 using DalneBex.Dialog;
 using DalneBex.Dialog.CustomControls;
@@ -46,7 +48,12 @@ namespace Tests
         [Fact]
         public void BeforeInstallWithLicenceDeclinedCancelsThroughNativeMemory()
         {
-            Dialogs.Answer<LicenseForm>(f => Dialogs.Find<CustomButton>(f, "cancelButton").PerformClick());
+            LicenseForm licence = null;
+            Dialogs.Answer<LicenseForm>(f =>
+            {
+                licence = f;
+                Dialogs.Find<CustomButton>(f, "cancelButton").PerformClick();
+            });
             IntPtr arguments = Marshal.AllocHGlobal(IntPtr.Size);
             IntPtr level = Marshal.AllocHGlobal(4);
             IntPtr cancel = Marshal.AllocHGlobal(4);
@@ -62,6 +69,7 @@ namespace Tests
                 Marshal.FreeHGlobal(written);
                 Assert.Equal(64, Marshal.ReadInt32(level));
                 Assert.Equal(1, Marshal.ReadInt32(cancel));
+                Assert.True(licence.IsDisposed);
             }
             finally
             {
@@ -78,27 +86,36 @@ namespace Tests
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             int word;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             using (Process script = Process.Start(start))
                 word = int.Parse(script.StandardOutput.ReadToEnd().Trim());
             try
             {
                 CAModule module = new CAModule();
                 Assert.Contains(word, module.GetRunningHostApplications().Select(p => p.Id));
-                string text = null;
+                string text = null, dutch = null;
                 AgreeToLicence();
                 Dialogs.Answer<MessageBoxForm>(f =>
                 {
                     text = Dialogs.Find<Label>(f, "textLabel").Text;
-                    Dialogs.Find<CustomButton>(f, "NoButton").PerformClick();
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("nl-BE");
+                    Dialogs.Answer<MessageBoxForm>(g =>
+                    {
+                        dutch = Dialogs.Find<Label>(g, "textLabel").Text;
+                        Dialogs.Find<CustomButton>(g, "NoButton").PerformClick();
+                    });
+                    Dialogs.Find<CustomButton>(f, "YesButton").PerformClick();
                 });
                 object[] values = { string.Empty, 0u, false };
                 module.DoBeforeInstall(values);
 
                 Assert.StartsWith("Microsoft Word is currently running", text);
+                Assert.StartsWith("Microsoft Word is not steeds actief", dutch);
                 Assert.Equal(true, values[2]);
             }
             finally
             {
+                Thread.CurrentThread.CurrentCulture = culture;
                 Process.GetProcessById(word).Kill();
             }
         }

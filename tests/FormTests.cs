@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using DalneBex;
 using DalneBex.Dialog;
@@ -76,6 +77,37 @@ namespace Tests
                 {
                     Assert.True(HasPixel(bitmap, Styles.DisabledCheckBoxFontColor));
                     Assert.False(HasPixel(bitmap, Styles.DefaultFontColor));
+                }
+
+                button.Focus();
+                Assert.True(button.Focused);
+                using (Bitmap bitmap = Paint(button))
+                using (Bitmap clipped = new Bitmap(button.Width, button.Height))
+                {
+                    using (Graphics graphics = Graphics.FromImage(clipped))
+                        typeof(CustomButton).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
+                            .Invoke(button, new object[] { new PaintEventArgs(graphics, new Rectangle(40, 0, 40, 26)) });
+                    for (int x = 0; x < bitmap.Width; x++)
+                        for (int y = 0; y < bitmap.Height; y++)
+                            Assert.Equal(bitmap.GetPixel(x, y), clipped.GetPixel(x, y));
+                }
+
+                FieldInfo dpi = typeof(DPIUtils).GetField("dpi", BindingFlags.Static | BindingFlags.NonPublic);
+                object screenDpi = dpi.GetValue(null);
+                dpi.SetValue(null, 192f);
+                try
+                {
+                    Bitmap image = new Bitmap(10, 10);
+                    using (Graphics graphics = Graphics.FromImage(image))
+                        graphics.Clear(Color.Black);
+                    button.Image = image;
+                    button.Enabled = false;
+                    using (Bitmap bitmap = Paint(button))
+                        Assert.NotEqual(form.BackColor.ToArgb(), bitmap.GetPixel(48, 21).ToArgb());
+                }
+                finally
+                {
+                    dpi.SetValue(null, screenDpi);
                 }
             }
         }

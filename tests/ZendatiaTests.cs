@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Zendatia.Common;
 using Zendatia.Sicolog;
@@ -24,6 +26,18 @@ namespace Tests
             Assert.Equal(key, SicologBase32.GetDataBytes(7, code));
             Assert.Null(SicologBase32.GetDataBytes(7, code.Substring(0, code.Length - 1) + (code.EndsWith("A") ? "B" : "A")));
             Assert.Null(SicologBase32.GetDataBytes(7, code.Substring(0, 20)));
+            Assert.Null(SicologBase32.GetDataBytes(7, code + "-AAAAA-AAAAA-AAAAA-AAAAA-AAAAA-AAAAA"));
+
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                Assert.Equal(data, SicologBase32.ConvertFromBase32(text.ToLowerInvariant()));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -84,6 +98,13 @@ namespace Tests
             Assert.True(writer.WriteEnd());
             byte[] bytes = writer.ToBytes();
             Assert.Equal(start, bytes.Take(start.Length));
+
+            Tsf full = new Tsf(7, bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian);
+            Assert.True(full.Write(1, (short)-1000));
+            Assert.False(full.WriteEnd());
+            full = new Tsf(5, bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian);
+            Assert.True(full.WriteEnd());
+            Assert.Equal(5, full.ToBytes().Length);
 
             Tsf reader = new Tsf(bytes, 0, bytes.Length);
             int i32 = 0; byte b = 0; long i64 = 0; short i16 = 0; double d = 0; Uuid uuid = new Uuid();

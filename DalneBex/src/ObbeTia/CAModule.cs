@@ -82,11 +82,11 @@ namespace ObbeTia
         {
             System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
             Trace.WriteLine("culture.LCID = " + culture.LCID.ToString());
-            if (culture.LCID == 0x0413)//Dutch
+            if (culture.LCID == 0x0413 || (culture.Parent != null && culture.Parent.LCID == 0x0013))//Dutch
             {
                 return "Microsoft Word is not steeds actief op uw machine.\n\nGelieve  Microsoft Word af te sluiten zodat de update kan uitgevoerd worden.";
             }
-            if (culture.LCID == 0x0407 || (culture.Parent != null && culture.Parent.LCID == 0x0013))//German
+            if (culture.LCID == 0x0407 || (culture.Parent != null && culture.Parent.LCID == 0x0007))//German
             {
                 return "Microsoft Word is currently running on your machine.\n\nPlease close Word to complete the update process.";
             }
@@ -101,11 +101,11 @@ namespace ObbeTia
         {
             System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
             Trace.WriteLine("culture.LCID = " + culture.LCID.ToString());
-            if (culture.LCID == 0x0413)//Dutch
+            if (culture.LCID == 0x0413 || (culture.Parent != null && culture.Parent.LCID == 0x0013))//Dutch
             {
                 return "Sluit automatisch af";
             }
-            if (culture.LCID == 0x0407 || (culture.Parent != null && culture.Parent.LCID == 0x0013))//German
+            if (culture.LCID == 0x0407 || (culture.Parent != null && culture.Parent.LCID == 0x0007))//German
             {
                 return "Close automatically";
             }
@@ -240,6 +240,7 @@ namespace ObbeTia
                 //Show License Dialog
                 LicenseForm licForm = new LicenseForm();
                 DialogResult result = licForm.ShowDialog();
+                licForm.Dispose();
                 if (result == DialogResult.Yes)
                 {
                     Trace.WriteLine("Agree = true");

@@ -30,7 +30,7 @@ namespace Zendatia.Sicolog
         public static byte[] GetDataBytes(uint deviceNumber, string str)
         {
             str = RemoveDashes(str);
-            if (str.Length < 32) return null;
+            if (str.Length < 32 || str.Length > 64) return null;
             string checkSum = str.Substring(32), encString = str.Substring(0, 32);
             byte[] result = ConvertFromBase32(encString);
             if (str.Length != 0 && (GetChecksum(deviceNumber, result, checkSum.Length, null) != checkSum)) return null;
@@ -182,7 +182,7 @@ namespace Zendatia.Sicolog
          */
         public static byte[] ConvertFromBase32(string src)
         {
-            byte[] utfs = GetBytes(src.ToUpper());
+            byte[] utfs = GetBytes(src.ToUpperInvariant());
 
             //Length of final byte array.
             int i, j;

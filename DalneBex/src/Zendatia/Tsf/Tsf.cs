@@ -202,7 +202,7 @@ namespace Zendatia.Tsf
 
 		bool Write(byte b)
 		{
-			if (pos + 1 >= data.Length)
+			if (pos + 1 > data.Length)
 				return false;
 			data[pos++] = b;
 			return true;
@@ -210,7 +210,7 @@ namespace Zendatia.Tsf
 
 		bool Write(byte[] src, int srcOffset, int count)
 		{
-			if (pos + count >= data.Length)
+			if (pos + count > data.Length)
 				return false;
 			Array.Copy(src, srcOffset, data, pos, count);
 			pos += count;

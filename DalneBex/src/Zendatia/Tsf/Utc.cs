@@ -129,10 +129,13 @@ namespace Zendatia.Tsf
 				while (true) {
 					fs = null;
 					try {
-						fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+						fs = new FileStream(fileName, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
 						fs.Write(BitConverter.GetBytes(ticks), 0, 4);
 						break;
 					} catch (IOException e) {
+						if (File.Exists(fileName)) {	// created by another caller since the check above: read its value
+							return GetNonce(fileName, timeout);
+						}
 						if (Marshal.GetHRForException(e) != unchecked((int)0x80070020)) {
 							break;
 						}

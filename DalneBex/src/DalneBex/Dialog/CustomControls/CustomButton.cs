@@ -253,7 +253,8 @@ namespace DalneBex.Dialog.CustomControls
                     }
                     else
                     {
-                        ControlPaint.DrawImageDisabled(e.Graphics, this.HighlitedImage, imageRectangle.X, imageRectangle.Y, Color.Transparent);
+                        using (Bitmap scaledImage = new Bitmap(this.HighlitedImage, imageSize))
+                            ControlPaint.DrawImageDisabled(e.Graphics, scaledImage, imageRectangle.X, imageRectangle.Y, Color.Transparent);
                     }
                 }
 
@@ -273,7 +274,8 @@ namespace DalneBex.Dialog.CustomControls
                 }
                 else
                 {
-                    ControlPaint.DrawImageDisabled(e.Graphics, this.Image, imageRectangle.X, imageRectangle.Y, Color.Transparent);
+                    using (Bitmap scaledImage = new Bitmap(this.Image, imageSize))
+                        ControlPaint.DrawImageDisabled(e.Graphics, scaledImage, imageRectangle.X, imageRectangle.Y, Color.Transparent);
                 }
             }
             #endregion
@@ -302,10 +304,10 @@ namespace DalneBex.Dialog.CustomControls
             if (this.Focused)
             {
                 ControlPaint.DrawFocusRectangle(e.Graphics,
-               new Rectangle(e.ClipRectangle.X + 2,
-             e.ClipRectangle.Y + 2,
-             e.ClipRectangle.Width - 4,
-             e.ClipRectangle.Height - 4));
+               new Rectangle(r.X + 2,
+             r.Y + 2,
+             r.Width - 4,
+             r.Height - 4));
             }
 
 
