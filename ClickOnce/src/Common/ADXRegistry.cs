@@ -135,7 +135,7 @@ namespace ObroVik.Projects.Common {
                         currentKey = null;
                         if (throwErrors) {
                             if (e is Win32Exception) {
-                                if ((e as Win32Exception).ErrorCode != ERROR_FILE_NOT_FOUND) {
+                                if ((e as Win32Exception).NativeErrorCode != ERROR_FILE_NOT_FOUND) {
                                     throw new Exception("OpenKey failed.", e);
                                 }
                             }
@@ -154,13 +154,15 @@ namespace ObroVik.Projects.Common {
                 }
                 catch (Exception e) {
                     currentKey = null;
-                    if (e is Win32Exception) {
-                        if ((e as Win32Exception).ErrorCode != ERROR_FILE_NOT_FOUND) {
+                    if (throwErrors) {
+                        if (e is Win32Exception) {
+                            if ((e as Win32Exception).NativeErrorCode != ERROR_FILE_NOT_FOUND) {
+                                throw new Exception("OpenKey failed.", e);
+                            }
+                        }
+                        else {
                             throw new Exception("OpenKey failed.", e);
                         }
-                    }
-                    else {
-                        throw new Exception("OpenKey failed.", e);
                     }
                 }
             }

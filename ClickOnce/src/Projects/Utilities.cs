@@ -259,7 +259,7 @@ namespace ObroVik.Projects.Common
 		[DllImport("kernel32.dll")]
 		static extern IntPtr GetCurrentProcess();
 
-		[DllImport("Advapi32.dll")]
+		[DllImport("Advapi32.dll", SetLastError=true)]
 		static extern bool OpenProcessToken(
 			IntPtr processHandle,
 			UInt32 desiredAccess,
@@ -1420,7 +1420,11 @@ namespace ObroVik.Projects.Common
 										proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 										
 										proc.Start();
-										proc.WaitForExit(300000);
+										if (!proc.WaitForExit(300000))
+										{
+											proc.Kill();
+											throw new System.ApplicationException("The type library importer did not finish in five minutes (" + pia.TlbFullPath + ").");
+										}
 										if (proc.ExitCode != 0)
 										{
 											throw new System.ComponentModel.Win32Exception(proc.ExitCode);
@@ -3446,13 +3450,13 @@ namespace ObroVik.Projects.Common
 				if (!OpenProcessToken(GetCurrentProcess(), TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY | TOKEN_ADJUST_DEFAULT, 
 						out hProcessToken))
 					throw new System.ComponentModel.Win32Exception(
-						GetLastError());
+						Marshal.GetLastWin32Error());
 
 				if (!DuplicateTokenEx(hProcessToken, 0, IntPtr.Zero, 
 						2, 
 						1, ref hUserTokenDup))
 					throw new System.ComponentModel.Win32Exception(
-						GetLastError());
+						Marshal.GetLastWin32Error());
 
 				//Create the subprocess using a duplicate of this process's security token.
 				if (!CreateProcessAsUser(
@@ -3468,7 +3472,7 @@ namespace ObroVik.Projects.Common
 						ref oStartupInfo, // pointer to STARTUPINFO structure
 						ref oProcessInfo)) // receives information about new process
 				{
-					int errorCode = GetLastError();
+					int errorCode = Marshal.GetLastWin32Error();
 					if (errorCode != 0)
  						throw new System.ComponentModel.Win32Exception(errorCode);
 					else
@@ -3514,7 +3518,7 @@ namespace ObroVik.Projects.Common
 					ref oStartupInfo, // pointer to STARTUPINFO structure
 					ref oProcessInfo))// receives information about new process
 				{
-					int errorCode = GetLastError();
+					int errorCode = Marshal.GetLastWin32Error();
 					if (errorCode != 0)
 						throw new System.ComponentModel.Win32Exception(errorCode);
 					else
@@ -4319,12 +4323,14 @@ namespace ObroVik.Projects.Common
 		public static void FtpDownloadFile(string serverUri, string filePath, int ftpAnonimous, string ftpUserName, string ftpPassword)
 		{
 			//not supporting directories download
-			WebClient client = new WebClient();
-			client.Credentials = new NetworkCredential(ftpAnonimous == 1 ? "anonymous" : ftpUserName,
-				string.IsNullOrEmpty(ftpPassword) ? null : ftpPassword);
+			using (WebClient client = new WebClient())
+			{
+				client.Credentials = new NetworkCredential(ftpAnonimous == 1 ? "anonymous" : ftpUserName,
+					string.IsNullOrEmpty(ftpPassword) ? null : ftpPassword);
 
-			byte[] newFileData = client.DownloadData(serverUri);
-			SaveDataItem(filePath, newFileData);
+				byte[] newFileData = client.DownloadData(serverUri);
+				SaveDataItem(filePath, newFileData);
+			}
 		}
 
 		public static FtpWebRequest FtpGetRequest(string serverUri, ICredentials credentials, int ftpPassiveMode)
@@ -4408,7 +4414,7 @@ namespace ObroVik.Projects.Common
 			{
 				FtpWebRequest ftpRequest = Utilities.FtpGetRequest(serverUri, credentials, ftpPassiveMode);
 				ftpRequest.Credentials = credentials;
-				ftpRequest.Method = WebRequestMethods.Ftp.RemoveDirectory;
+				ftpRequest.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
 				try
 				{
 					string responseString = Utilities.FtpGetStringResponse(ftpRequest);
