@@ -81,7 +81,8 @@ namespace Tests
         public void TsfReadsBackWhatItWrote(bool bigEndian, byte[] start)
         {
             byte[] guid = Guid.NewGuid().ToByteArray();
-            Tsf writer = new Tsf(256, bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian);
+            Tsf.HeaderType headerType = bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian;
+            Tsf writer = new Tsf(256, headerType);
             Assert.True(writer.Write(1, 100000));
             Assert.True(writer.WriteArray(2, 1));
             Assert.True(writer.Write(1, (byte)7));
@@ -99,10 +100,10 @@ namespace Tests
             byte[] bytes = writer.ToBytes();
             Assert.Equal(start, bytes.Take(start.Length));
 
-            Tsf full = new Tsf(7, bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian);
+            Tsf full = new Tsf(7, headerType);
             Assert.True(full.Write(1, (short)-1000));
             Assert.False(full.WriteEnd());
-            full = new Tsf(5, bigEndian ? Tsf.HeaderType.BigEndian : Tsf.HeaderType.LittleEndian);
+            full = new Tsf(5, headerType);
             Assert.True(full.WriteEnd());
             Assert.Equal(5, full.ToBytes().Length);
 
